@@ -1,3 +1,4 @@
+using System.Linq;
 using HarmonyLib;
 using StarMap.API;
 
@@ -13,18 +14,18 @@ public class CharacterManagerMod
     {
         // Settings load before patching so the patches read the saved skip list from the start.
         Settings.Load();
-        (new Harmony(Id)).PatchAll(typeof(CharacterManagerMod).Assembly);
+        GameMembers.Patch(new Harmony(Id));
     }
 
     [StarMapAllModsLoaded]
-    public void AllModsLoaded()
+    public static void AllModsLoaded()
     {
         // Runs only once all mods are registered, since the catalog depends on every mod's
         // characters.
-        try { Catalog.Build(); }
+        try { Catalog.Build(); AnimationExtensions.Read(Catalog.Characters.Select(c => c.Reference.Mod).OfType<KSA.Mod>().Distinct()); }
         catch (System.Exception e) { Log.Error("setting up the characters failed", e); }
     }
 
     [StarMapAfterGui]
-    public void Gui(double dt) => Window.Draw();
+    public void Gui(double dt) { Window.Draw(); ExpressionWindow.Draw(); }
 }

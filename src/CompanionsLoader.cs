@@ -40,7 +40,7 @@ namespace CharacterManager
                 string[] cmpList = System.IO.Directory.GetFiles(loadPath);
                 foreach (string cmp in cmpList)
                 {
-                    string[] cmpSplited = cmp.Split('\\');
+                    string[] cmpSplited = cmp.Split('\\', '/');
                     string lastElement = cmpSplited[cmpSplited.Length - 1];
                     // Drops the last four characters, which are the ".txt" extension, so "Hero
                     // Name.txt" becomes "Hero Name".

@@ -1,3 +1,4 @@
+using CharacterManager.Managers;
 using System;
 using System.Collections.Generic;
 using System.IO;

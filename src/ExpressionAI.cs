@@ -392,7 +392,7 @@ static class ExpressionAI
 
       var state = Locomotion(__instance);
 
-      bool groundedIdle = state.Mode == LocomotionMode.Grounded && state.GroundSpeed < KittenLocomotionTuning.Current.IdleSpeedThreshold;
+      bool groundedIdle = state.Mode == LocomotionMode.Ground && state.GroundSpeed < KittenLocomotionTuning.Current.IdleSpeedThreshold;
       bool falling = state.Mode == LocomotionMode.Airborne && state.GravityMagnitude > 0.5f;
 
       Fill(__instance.Renderable, __instance, false, Universe.KittenRoster.Find(__instance.Id)?.Name,

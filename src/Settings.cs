@@ -32,4 +32,8 @@ internal sealed class Settings
     /// Mod ids are compared exactly, case included.
     /// </summary>
     public HashSet<string> SkippedMods { get; set; } = new(StringComparer.Ordinal);
+    public FaceMode FaceMode { get; set; }
+    public float IdleSeconds { get; set; } = 10;
+    public int IdleChancePercent { get; set; } = 10;
+    public bool RcsPuffsAtJetpack { get; set; } = true;
 }
