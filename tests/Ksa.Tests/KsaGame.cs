@@ -30,7 +30,7 @@ internal static class KsaGame
         foreach (var line in commands.Split('\n')) Loader.Run(line);
     });
 
-    private static string Capture(Action action)
+    internal static string Capture(Action action)
     {
         var console = Console.Out;
         var text = new StringWriter();
