@@ -103,17 +103,17 @@ namespace CharacterManager.Managers
                 }
                 string[] splited = line.Split('=');
                 string key = splited[0].Trim();
-                string value = splited.Length == 2 ? splited[1].Trim() : "";
+                string value = splited.Length == 2 ? splited[1].Trim() : null;
                 int number;
-                if (splited.Length == 2 && key == "companion") //read by CompanionsLoader only
+                if (key == "companion" && value != null) //read by CompanionsLoader only
                 {
                     continue;
                 }
-                else if (splited.Length == 2 && key == "culture" && Tools.getCulture(value) != null)
+                else if (key == "culture" && Tools.getCulture(value) != null)
                 {
                     culture = Tools.getCulture(value);
                 }
-                else if (splited.Length == 2 && key == "perk" && perks.Contains(value))
+                else if (key == "perk" && perks.Contains(value))
                 {
                     perkIds.Add(value);
                 }

@@ -14,12 +14,7 @@ namespace CharacterManager.Managers
         /// </summary>
         public List<PerkObject> getAllPerks()
         {
-            List<PerkObject> perks = new List<PerkObject>();
-            foreach (PerkObject perk in PerkObject.All)
-            {
-                perks.Add(perk);
-            }
-            return perks;
+            return new List<PerkObject>(PerkObject.All);
         }
 
         public void setPerkValue(Hero hero, PerkObject perk, bool value)

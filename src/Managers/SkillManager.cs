@@ -14,12 +14,7 @@ namespace CharacterManager.Managers
         /// </summary>
         public static List<SkillObject> getAllSkills()
         {
-            List<SkillObject> skills = new List<SkillObject>();
-            foreach (SkillObject skill in Skills.All)
-            {
-                skills.Add(skill);
-            }
-            return skills;
+            return new List<SkillObject>(Skills.All);
         }
 
         public static void setSkillValue(Hero hero, SkillObject skill, int value)

@@ -22,8 +22,6 @@ namespace TaleWorlds.CampaignSystem
         public T GetCampaignBehavior<T>() { return behaviors.OfType<T>().FirstOrDefault(); }
     }
 
-    public class CampaignGameStarter : IGameStarter { }
-
     public class CultureObject : PropertyObject
     {
         internal CultureObject(string name) : base(name) { }
@@ -127,25 +125,9 @@ namespace TaleWorlds.CampaignSystem.CharacterDevelopment
 
         public int GetFocus(SkillObject skill) { int value; focus.TryGetValue(skill, out value); return value; }
 
-        public void AddFocus(SkillObject skill, int changeAmount, bool checkUnspentFocusPoints = true)
-        {
-            if (checkUnspentFocusPoints)
-            {
-                if (changeAmount > UnspentFocusPoints) return;
-                UnspentFocusPoints -= changeAmount;
-            }
-            focus[skill] = GetFocus(skill) + changeAmount;
-        }
-
-        public void AddAttribute(CharacterAttribute attribute, int changeAmount, bool checkUnspentPoints = true)
-        {
-            if (checkUnspentPoints)
-            {
-                if (changeAmount > UnspentAttributePoints) return;
-                UnspentAttributePoints -= changeAmount;
-            }
-            hero.Set(attribute, hero.GetAttributeValue(attribute) + changeAmount);
-        }
+        // Every caller passes false: the points are given without taking them from the unspent ones.
+        public void AddFocus(SkillObject skill, int changeAmount, bool checkUnspentFocusPoints) { focus[skill] = GetFocus(skill) + changeAmount; }
+        public void AddAttribute(CharacterAttribute attribute, int changeAmount, bool checkUnspentPoints) { hero.Set(attribute, hero.GetAttributeValue(attribute) + changeAmount); }
 
         public void SetInitialSkillLevel(SkillObject skill, int newSkillValue)
         {

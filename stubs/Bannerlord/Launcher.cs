@@ -63,7 +63,7 @@ namespace StandIn
             Game game = new Game();
             new Campaign();
             new MapScreen();
-            foreach (MBSubModuleBase subModule in subModules) subModule.OnGameStart(game, new CampaignGameStarter());
+            foreach (MBSubModuleBase subModule in subModules) subModule.OnGameStart(game, null);
         }
 
         private static string value(XElement parent, string name) { return parent.Element(name).Attribute("value").Value; }
@@ -193,7 +193,7 @@ namespace StandIn
         private static string describe(Hero hero)
         {
             HeroDeveloper developer = hero.HeroDeveloper;
-            return hero.Name + " (" + hero.Culture.Name + (hero.IsAlive ? "" : ", dead") + (hero.IsPlayerCompanion ? ", companion" : "") + ")"
+            return hero.Name + " (first name " + hero.FirstName + ", " + hero.Culture.Name + (hero.IsAlive ? "" : ", dead") + (hero.IsPlayerCompanion ? ", companion" : "") + ")"
                 + "\nLevel " + hero.Level + ", XP " + developer.TotalXp + ", gold " + hero.Gold
                 + ", unspent attribute points " + developer.UnspentAttributePoints + ", unspent focus points " + developer.UnspentFocusPoints
                 + "\nAttributes: " + string.Join(", ", DefaultCharacterAttributes.All.Select(a => a.Name + " " + hero.GetAttributeValue(a)))

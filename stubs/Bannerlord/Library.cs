@@ -37,7 +37,7 @@ namespace TaleWorlds.Library
     }
 
     [Flags]
-    public enum InputUsageMask { Invalid = 0, MouseButtons = 1 }
+    public enum InputUsageMask { MouseButtons = 1 }
 }
 
 namespace TaleWorlds.Library.CommandLineFunctionality

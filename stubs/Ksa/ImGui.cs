@@ -8,7 +8,6 @@ namespace Brutal.ImGuiApi;
 public readonly record struct ImString(string Text)
 {
     public static implicit operator ImString(string text) => new(text);
-    public override string ToString() => Text;
 }
 
 [Flags]
@@ -100,7 +99,7 @@ public static class ImGui
     public static void Separator() => Line("---");
     public static void SameLine() { }
     public static void Columns(int count) { }
-    public static void BeginDisabled(bool disabled = true) => Disabled.Push(disabled);
+    public static void BeginDisabled(bool disabled) => Disabled.Push(disabled);
     public static void EndDisabled() => Disabled.Pop();
     public static bool IsItemHovered() => _item == Hovered;
     public static void SetTooltip(ImString text) => Line("  tooltip: " + text.Text.Replace("\n", "\n           "));

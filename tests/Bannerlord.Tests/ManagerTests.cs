@@ -22,8 +22,6 @@ namespace Bannerlord.Tests
 
         private static SkillObject Skill(string id) => Skills.All.First(s => s.StringId == id);
 
-        private static PerkObject Perk(string id) => PerkObject.All.First(p => p.StringId == id);
-
         private static string[] Lines(string name) => File.ReadAllLines(TestGame.File(name));
 
         /// <summary>Replaces the lines whose key is given (perk lines all go when "perk" is given) and adds the others.</summary>
@@ -235,10 +233,10 @@ namespace Bannerlord.Tests
             Assert.Equal(3, TaleWorlds.CampaignSystem.Hero.AllAliveHeroes.Count(h => h.IsPlayerCompanion));
         }
 
-        /// <summary>A line that can't be read stops the load before anything changes, even the lines above it.</summary>
+        /// <summary>A line that can't be read (no value, unknown key, perk or culture) stops the load before anything changes, even the lines above it.</summary>
         [Theory]
         [InlineData("gold")]
-        [InlineData("level=ten")]
+        [InlineData("skill.Flying=5")]
         [InlineData("perk=Flying")]
         [InlineData("culture=Atlantis")]
         public void LoadRefusesAFileWithALineItCannotRead(string line)

@@ -41,21 +41,23 @@ public class JobTests
     public void K1_InitReadsTheSettingsAndAppliesEveryPatchClass()
     {
         Fresh();
+        new Harmony(CharacterManagerMod.Id).UnpatchAll(CharacterManagerMod.Id);
+        File.WriteAllText(SettingsFile, """{"SkippedMods":["Tabbies"],"FaceMode":2,"IdleSeconds":4,"IdleChancePercent":30,"RcsPuffsAtJetpack":false}""");
+        Assert.DoesNotContain("ERROR", KsaGame.Capture(new CharacterManagerMod().Init));
+        var s = Settings.Current;
+        Assert.Equal(("Tabbies", FaceMode.Ksp, 4f, 30, false), (string.Join(",", s.SkippedMods), s.FaceMode, s.IdleSeconds, s.IdleChancePercent, s.RcsPuffsAtJetpack));
         var classes = typeof(CharacterManagerMod).Assembly.GetTypes().Count(t => t.IsDefined(typeof(HarmonyPatch), true));
         var applied = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
             .SelectMany(i => i!.Prefixes.Concat(i.Postfixes)).Where(p => p.owner == CharacterManagerMod.Id)
             .Select(p => p.PatchMethod.DeclaringType).Distinct().Count();
         Assert.Equal(classes, applied);
-
-        WriteSettings("""{"SkippedMods":["Tabbies"],"FaceMode":2,"IdleSeconds":4,"IdleChancePercent":30,"RcsPuffsAtJetpack":false}""");
-        var s = Settings.Current;
-        Assert.Equal(("Tabbies", FaceMode.Ksp, 4f, 30, false), (string.Join(",", s.SkippedMods), s.FaceMode, s.IdleSeconds, s.IdleChancePercent, s.RcsPuffsAtJetpack));
     }
 
     [Fact]
     public void K2_TheCatalogLogsEveryModsCharactersAndDeclarations_ABadFileOnlySkipsItself()
     {
         var log = Fresh();
+        Assert.DoesNotContain("ERROR", log);
         Assert.Contains("5 characters: nova (Spacecats, named), comet (Spacecats), tabby (Tabbies, named), ginger (Tabbies, named), calico (Tabbies)", log);
         Assert.Contains("fixed crew: Commander Nova (nova), Captain Stripes (tabby)", log);
         Assert.Contains("tabby_ground: 2 idle actions, ladder idle, ladder down, 4 RCS clips, RCS on, RCS off", log);
@@ -86,7 +88,9 @@ public class JobTests
         Assert.Contains("No characters found yet.", KsaGame.Run("click Mods > Characters"));
 
         Fresh();
-        var gui = KsaGame.Run("click Mods > Characters\nhover Spacecats (2 characters)\nclick Spacecats (2 characters)");
+        Assert.Equal(["Spacecats (2 characters)", "Tabbies (3 characters)"],
+            Regex.Matches(KsaGame.Run("click Mods > Characters"), @"^ *\[[x ]\] (.*)$", RegexOptions.Multiline).Select(m => m.Groups[1].Value.TrimEnd()));
+        var gui = KsaGame.Run("hover Spacecats (2 characters)\nclick Spacecats (2 characters)");
         Assert.Contains("[ ] Spacecats (2 characters)", Last(gui));
         Assert.Contains("tooltip: Select from which mods to pull characters from.", Last(gui));
         Assert.Contains("\"Spacecats\"", File.ReadAllText(SettingsFile));
@@ -123,7 +127,6 @@ public class JobTests
     {
         Fresh();
         KsaGame.Run("new");
-        Universe.KittenRoster = new KittenRosterData();
         var line = Enumerable.Range(0, 80).Select(_ => KsaGame.Run("recruit")).First(l => l.Contains(" - tabby,"));
         Assert.Matches(TabbyName + " - tabby,", line[(line.IndexOf(". ", StringComparison.Ordinal) + 2)..]);
     }
@@ -154,6 +157,7 @@ public class JobTests
         Assert.Contains("50%  face_grin", sliders);
         Assert.Contains("38%  face_calm", sliders);
         Assert.Contains("13%  face_smirk", sliders);
+        Assert.Contains("50%  head_right", sliders);
         var brain = Last(KsaGame.Run("click Like KSP\nframes 10"));
         Assert.Contains("face_calm", brain);
         Assert.DoesNotContain("face_grin", brain);

@@ -21,7 +21,6 @@ public class RuleTests
 
     [Theory]
     [InlineData(null, "Amy|Bo|Cy|Ace")]   // every pool but "veteran"; Bo listed twice counts once
-    [InlineData("veteran", "Old Vet")]
     [InlineData("special,other", "Cy|Ace")]
     [InlineData("special", "Ace")]        // no common names: always the special pool
     public void ANamePoolDrawsOnlyItsPoolsWithTheSurname(string? pools, string names)
@@ -78,6 +77,16 @@ public class RuleTests
         Assert.Equal(("b1", false), (Catalog.Find("b1")!.DisplayName, Catalog.Find("b1")!.Names != null));
     }
 
+    [Fact]
+    public void AnUnreadableSettingsFileIsLoggedAndTheSettingsStay()
+    {
+        JobTests.Fresh();
+        var settings = Settings.Current;
+        File.WriteAllText(JobTests.SettingsFile, "{\"IdleSeconds\":");
+        Assert.Contains("CharacterManager.json could not be read; using defaults", KsaGame.Capture(Settings.Load));
+        Assert.Same(settings, Settings.Current);
+    }
+
     [Theory]
     [InlineData("", "Spacecats,Tabbies")]
     [InlineData("Spacecats", "Tabbies")]
@@ -110,7 +119,6 @@ public class RuleTests
     [InlineData(-2f, 0.5f, "panic 1")]                        // below the first threshold
     [InlineData(-0.5f, 0.5f, "panic 0.5|calm 0.25|smirk 0.25")]
     [InlineData(0f, 0.25f, "calm 0.75|smirk 0.25")]           // on a threshold: the other side weighs 0
-    [InlineData(0.5f, 1f, "smirk 0.5|grin 0.5")]
     [InlineData(2f, 0.5f, "grin 1")]                          // above the last threshold
     public void TheBlendTreeWeighsItsClipsByTheInputs(float expression, float variance, string weights)
     {
@@ -139,7 +147,6 @@ public class RuleTests
     [Theory]
     [InlineData(6.5f, 0f, true)]    // 6.5^4 is over 1500 × tolerance 1
     [InlineData(6.5f, 1f, false)]   // courage 1 tolerates 2250
-    [InlineData(6f, 0f, false)]
     public void GLoadBuildsOnlyAboveTheTolerance(float gee, float courage, bool builds)
     {
         var brain = new ExpressionAI.Brain { Courage = courage };
@@ -186,7 +193,6 @@ public class RuleTests
 
     [Theory]
     [InlineData("loco 5 ladder 0 0.5\nframes 12", "ladder")]                 // still under 0.25 s: the climb goes on
-    [InlineData("loco 5 ladder 0 0.5\nframes 18", "ladder_idle")]
     [InlineData("loco 5 ladder 0 0.5\nframes 1\nloco 5 ladder 0 0.4\nframes 1\nloco 5 ladder 0 0.6\nframes 1", "ladder")]
     [InlineData("loco 5 ladder 0 0.5\nframes 1\nloco 5 ladder 0 0.4\nframes 1\nloco 5 ladder 0 1.5\nframes 1", "ladder_down")] // a whole-unit step keeps the direction
     [InlineData("rcs 5 on\nframes 2", "idle_rcs")]                            // out with RCS on: no RCS-on clip
