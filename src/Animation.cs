@@ -301,8 +301,8 @@ internal static class AnimationExtensions
                   : SlotFields[slot](r);
             state.RcsWalkPair = Pair(a("AnimWalk", true), a("AnimMoonWalk", true));
             // The ground half is always the game's run. The low-gravity half falls back to the
-            // moon-walk clip when no moon-run clip loaded.
-            state.RcsRunPair = Pair(GroundRun(r), a("AnimMoonRun", true) ?? a("AnimMoonWalk", true));
+            // RCS moon-walk clip when no RCS moon-run clip loaded.
+            state.RcsRunPair = Pair(GroundRun(r), !state.Rcs.ContainsKey("AnimMoonRun") && state.Rcs.ContainsKey("AnimMoonWalk") ? a("AnimMoonWalk", true) : a("AnimMoonRun", true));
         }
 
         States.AddOrUpdate(r, state);

@@ -180,11 +180,12 @@ static class FaceBlend
 
     foreach (var child in e.Elements("Child"))
     {
-      // Only the first element inside each Child counts; an empty Child is skipped.
+      // Only the first element inside each Child counts; an empty Child is skipped. A Child
+      // without a Threshold sits at 0.
       var inner = child.Elements().FirstOrDefault();
 
       if (inner != null)
-        node.Children.Add(((float)child.Attribute("Threshold"), Parse(inner)));
+        node.Children.Add(((float?)child.Attribute("Threshold") ?? 0, Parse(inner)));
     }
 
     return node;
