@@ -183,22 +183,22 @@ namespace CharacterManager
             return "OK";
         }
         /// <summary>
-        /// All six default attributes are set to 20, whatever the local variable names say.
+        /// All six default attributes are set to 20.
         /// </summary>
         public string loadHeroAttributes()
         {
-            int perceptionLevel = 20;
-            AttributesManager.setAttributeValue(currentHero, DefaultCharacterAttributes.Vigor, perceptionLevel);
-            int investigationLevel = 20;
-            AttributesManager.setAttributeValue(currentHero, DefaultCharacterAttributes.Control, investigationLevel);            
-            int insightLevel = 20;
-            AttributesManager.setAttributeValue(currentHero, DefaultCharacterAttributes.Cunning, insightLevel);            
-            int athleticsLevel = 20;
-            AttributesManager.setAttributeValue(currentHero, DefaultCharacterAttributes.Endurance, athleticsLevel);            
-            int stealthLevel = 20;
-            AttributesManager.setAttributeValue(currentHero, DefaultCharacterAttributes.Intelligence, stealthLevel);
-            int herbalismLevel = 20;
-            AttributesManager.setAttributeValue(currentHero, DefaultCharacterAttributes.Social, herbalismLevel);
+            int vigorLevel = 20;
+            AttributesManager.setAttributeValue(currentHero, DefaultCharacterAttributes.Vigor, vigorLevel);
+            int controlLevel = 20;
+            AttributesManager.setAttributeValue(currentHero, DefaultCharacterAttributes.Control, controlLevel);            
+            int cunningLevel = 20;
+            AttributesManager.setAttributeValue(currentHero, DefaultCharacterAttributes.Cunning, cunningLevel);            
+            int enduranceLevel = 20;
+            AttributesManager.setAttributeValue(currentHero, DefaultCharacterAttributes.Endurance, enduranceLevel);            
+            int intelligenceLevel = 20;
+            AttributesManager.setAttributeValue(currentHero, DefaultCharacterAttributes.Intelligence, intelligenceLevel);
+            int socialLevel = 20;
+            AttributesManager.setAttributeValue(currentHero, DefaultCharacterAttributes.Social, socialLevel);
             return "OK";
         }
         public void loadMoney()

@@ -113,15 +113,15 @@ namespace CharacterManager
         /// </summary>
         public string resetHeroPerks()
         {
-            PerkManager _pkMgr = new PerkManager();
+            PerkManager perkManager = new PerkManager();
 
-            foreach (TaleWorlds.CampaignSystem.CharacterDevelopment.PerkObject perk in _pkMgr.getAllPerks())
+            foreach (TaleWorlds.CampaignSystem.CharacterDevelopment.PerkObject perk in perkManager.getAllPerks())
             {
-                _pkMgr.setPerkValue(currentHero, perk, false);
+                perkManager.setPerkValue(currentHero, perk, false);
 
 
             }
-            _pkMgr = null;
+            perkManager = null;
             return "OK";
         }
 
@@ -179,39 +179,37 @@ namespace CharacterManager
         public void managePerksBonuses()
         {
 
-                PerkManager _pkMgr = new PerkManager();
+                PerkManager perkManager = new PerkManager();
 
-                foreach (TaleWorlds.CampaignSystem.CharacterDevelopment.PerkObject perk in _pkMgr.getAllPerks())
+                foreach (TaleWorlds.CampaignSystem.CharacterDevelopment.PerkObject perk in perkManager.getAllPerks())
                 {
                     bool perkValue = currentHero.GetPerkValue(perk);
-                    int hp = 0;
-                    if (perkValue) hp = 1;
 
 
-                    if (perk.Name.ToString() == "Vigorous Smith" && hp == 1)
+                    if (perk.Name.ToString() == "Vigorous Smith" && perkValue)
                         HAS_VIGOR_SMITHY_BONUS = 1;
-                    if (perk.Name.ToString() == "Enduring Smith" && hp == 1)
+                    if (perk.Name.ToString() == "Enduring Smith" && perkValue)
                         HAS_ENDURANCE_SMITHY_BONUS = 1;
-                    if (perk.Name.ToString() == "Controlled Smith" && hp == 1)
+                    if (perk.Name.ToString() == "Controlled Smith" && perkValue)
                         HAS_CONTROL_SMITHY_BONUS = 1;
 
 
-                    if (perk.Name.ToString() == "Fencer Smith" && hp == 1)
+                    if (perk.Name.ToString() == "Fencer Smith" && perkValue)
                         HAS_FOCUS_SMITHY_BONUS = 2;
 
-                    if (perk.Name.ToString() == "Healthy Citizens" && hp == 1)
+                    if (perk.Name.ToString() == "Healthy Citizens" && perkValue)
                         HAS_ENDURANCE_ATHELTICS_BONUS = 1;
 
-                    if (perk.Name.ToString() == "Steady" && hp == 1)
+                    if (perk.Name.ToString() == "Steady" && perkValue)
                         HAS_CONTROL_ATHELTICS_BONUS = 1;
 
-                    if (perk.Name.ToString() == "Strong" && hp == 1)
+                    if (perk.Name.ToString() == "Strong" && perkValue)
                         HAS_VIGOR_ATHELTICS_BONUS = 1;
 
 
 
             }
-            _pkMgr = null;
+            perkManager = null;
         }
 
 
