@@ -27,7 +27,7 @@ internal static class Catalog
     /// Returns the first match by id alone, so when two mods register the same id the one
     /// registered first wins.
     /// </summary>
-    internal static CharacterInfo? Find(string id) => System.Linq.Enumerable.FirstOrDefault<CharacterInfo>(Characters, c => c.Id == id);
+    internal static CharacterInfo? Find(string id) => Characters.FirstOrDefault(c => c.Id == id);
     internal static List<CharacterReference> Registered() => GetList<CharacterReference>(AllCharactersField);
 
     /// <summary>
@@ -50,7 +50,7 @@ internal static class Catalog
 
         // Each mod's declaration file is read once even when the mod supplies several characters;
         // characters without a mod are skipped.
-        foreach (var mod in System.Linq.Enumerable.OfType<Mod>(System.Linq.Enumerable.Select<CharacterInfo, Mod?>(Characters, c => c.Reference.Mod)).Distinct())
+        foreach (var mod in Characters.Select(c => c.Reference.Mod).OfType<Mod>().Distinct())
         {
             var path = Path.Combine(mod.DirectoryPath, DeclarationFile);
             if (File.Exists(path))
@@ -58,9 +58,9 @@ internal static class Catalog
                 catch (System.Exception e) { Log.Error($"{mod.Id}/{DeclarationFile} could not be read", e); }
         }
 
-        Log.Info($"{Characters.Count} characters: " + string.Join(", ", System.Linq.Enumerable.Select<CharacterInfo, string>(Characters, c => $"{c.Id} ({c.ModId}{(c.Names == null ? "" : ", named")})")));
+        Log.Info($"{Characters.Count} characters: " + string.Join(", ", Characters.Select(c => $"{c.Id} ({c.ModId}{(c.Names == null ? "" : ", named")})")));
         if (Crew.Count > 0)
-            Log.Info("fixed crew: " + string.Join(", ", System.Linq.Enumerable.Select<(string name, CharacterInfo character), string>(Crew, c => c.name + " (" + c.character.Id + ")")));
+            Log.Info("fixed crew: " + string.Join(", ", Crew.Select(c => c.name + " (" + c.character.Id + ")")));
     }
 
     /// <summary>
@@ -76,7 +76,7 @@ internal static class Catalog
             {
                 // Entries missing "name" or "character" are skipped silently.
                 if (value is not TomlTable t || !t.ContainsKey("name") || !t.ContainsKey("character")) continue;
-                var character = System.Linq.Enumerable.FirstOrDefault<CharacterInfo>(Characters, c => c.Id == t.GetString("character") && c.ModId == mod.Id);
+                var character = Characters.FirstOrDefault(c => c.Id == t.GetString("character") && c.ModId == mod.Id);
                 if (character == null) { Log.Error($"{mod.Id}/{DeclarationFile}: crew '{t.GetString("name")}': '{t.GetString("character")}' is not a character of {mod.Id}"); continue; }
                 Crew.Add((t.GetString("name"), character));
             }
@@ -85,13 +85,13 @@ internal static class Catalog
             foreach (var value in extrasArray)
             {
                 if (value is not TomlTable t || !t.ContainsKey("id")) continue;
-                var character = System.Linq.Enumerable.FirstOrDefault<CharacterInfo>(Characters, c => c.Id == t.GetString("id") && c.ModId == mod.Id);
+                var character = Characters.FirstOrDefault(c => c.Id == t.GetString("id") && c.ModId == mod.Id);
                 if (character == null) { Log.Error($"{mod.Id}/{DeclarationFile}: '{t.GetString("id")}' is not a character of {mod.Id}"); continue; }
                 if (t.ContainsKey("name")) character.DisplayName = t.GetString("name");
                 // The names path is relative to the mod directory; a "pools" array keeps only its
                 // string items, and a missing one passes null so the default pool rule applies.
                 if (t.ContainsKey("names"))
-                    character.Names = NamePool.Load(Path.Combine(mod.DirectoryPath, t.GetString("names")), t.ContainsKey("surname") ? t.GetString("surname") : "", t.TryGetValue("pools", out var pools) && pools is TomlArray a ? System.Linq.Enumerable.Select<TomlString, string>(System.Linq.Enumerable.OfType<TomlString>(a), x => x.Value).ToList() : null);
+                    character.Names = NamePool.Load(Path.Combine(mod.DirectoryPath, t.GetString("names")), t.ContainsKey("surname") ? t.GetString("surname") : "", t.TryGetValue("pools", out var pools) && pools is TomlArray a ? a.OfType<TomlString>().Select(x => x.Value).ToList() : null);
             }
     }
 

@@ -31,9 +31,8 @@ internal static class CreateRoster
         var kittens = __result.Kittens;
 
         // declared fixed crew, after the real fixed crew (Hunter, Banjo, Polaris).
-        const int FixedCrew = 3;
         // Declared crew are inserted right after the three built-in crew, in declaration order.
-        var at = FixedCrew;
+        var at = Roster.FixedCrew;
         foreach (var (name, character) in Catalog.Crew)
         {
             if (Settings.Current.SkippedMods.Contains(character.ModId)) continue;
