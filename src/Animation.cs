@@ -251,10 +251,9 @@ internal static class AnimationExtensions
         Declared declared = group is not null && ByGroundAnimations.TryGetValue(group, out Declared d) ? d : new Declared();
         string mmu = character?.CharacterMMUAnimations?.Ref;
         AnimationAssetRef mmuFloat = mmu is not null && FloatByMmuAnimations.TryGetValue(mmu, out string floating) ? Load(floating, characterId) : null;
-        string fo, fc;
-        (fo, fc) = mmu is not null && FloatTogglesByMmuAnimations.TryGetValue(mmu, out var t) ? t : (null, null);
-        AnimationAssetRef mmuFloatOn = Load(fo, characterId);
-        AnimationAssetRef mmuFloatOff = Load(fc, characterId);
+        (string floatOnRef, string floatOffRef) = mmu is not null && FloatTogglesByMmuAnimations.TryGetValue(mmu, out var toggles) ? toggles : (null, null);
+        AnimationAssetRef mmuFloatOn = Load(floatOnRef, characterId);
+        AnimationAssetRef mmuFloatOff = Load(floatOffRef, characterId);
         // With nothing to play, no state is stored and every later hook returns at once.
         if (!declared.Any && arms is null && mmuFloat is null && mmuFloatOn is null && mmuFloatOff is null) {
           return;
@@ -295,14 +294,14 @@ internal static class AnimationExtensions
             state.GameRunPair = RunPair(r);
             // Returns the RCS clip for a slot if one loaded, otherwise the game's current clip for
             // that slot.
-            AnimationAssetRef a(string slot, bool rcs) =>
-              state.Rcs.TryGetValue(slot, out (AnimationAssetRef, AnimationAssetRef) pair)
-                  ? (rcs ? pair.Item2 : pair.Item1)
+            AnimationAssetRef SlotClip(string slot, bool rcs) =>
+              state.Rcs.TryGetValue(slot, out var pair)
+                  ? (rcs ? pair.Rcs : pair.Ground)
                   : SlotFields[slot](r);
-            state.RcsWalkPair = Pair(a("AnimWalk", true), a("AnimMoonWalk", true));
+            state.RcsWalkPair = Pair(SlotClip("AnimWalk", true), SlotClip("AnimMoonWalk", true));
             // The ground half is always the game's run. The low-gravity half falls back to the
             // RCS moon-walk clip when no RCS moon-run clip loaded.
-            state.RcsRunPair = Pair(GroundRun(r), !state.Rcs.ContainsKey("AnimMoonRun") && state.Rcs.ContainsKey("AnimMoonWalk") ? a("AnimMoonWalk", true) : a("AnimMoonRun", true));
+            state.RcsRunPair = Pair(GroundRun(r), !state.Rcs.ContainsKey("AnimMoonRun") && state.Rcs.ContainsKey("AnimMoonWalk") ? SlotClip("AnimMoonWalk", true) : SlotClip("AnimMoonRun", true));
         }
 
         States.AddOrUpdate(r, state);

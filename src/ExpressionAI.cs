@@ -38,7 +38,7 @@ static class ExpressionAI
   // Time warp. Idle timers and idle actions hold while it runs.
   internal static bool Warped => Universe.GetSimulationSpeed() > 1.0001;
 
-  internal static bool ExpressionInputs(KittenRenderable r, out Inputs inputs) => ByRenderable.TryGetValue(r, out inputs);
+  internal static bool TryGetInputs(KittenRenderable r, out Inputs inputs) => ByRenderable.TryGetValue(r, out inputs);
 
   private static void Fill(KittenRenderable r, Vehicle v, bool seated, string? kitten, bool jetpack, bool groundedIdle, bool falling)
   {

@@ -107,13 +107,13 @@ internal static class ExpressionWindow
 
 
     /// <summary>
-    /// One collapsible block per live face blend. When ExpressionInputs yields null, the speed and
+    /// One collapsible block per live face blend. When TryGetInputs yields null, the speed and
     /// g-force lines are left out.
     /// </summary>
     private static void Readout(FaceBlend.Processor face)
     {
         var brain = face.Brain;
-        ExpressionAI.ExpressionInputs(face.Owner, out var inputs);
+        ExpressionAI.TryGetInputs(face.Owner, out var inputs);
 
         // The ### id comes from the processor's hash code, so faces with the same or an empty name
         // get separate headers. The visible label can change without losing the open state.
@@ -135,12 +135,12 @@ internal static class ExpressionWindow
                        $"{(inputs.Jetpack ? "  RCS on" : "")}");
         }
         // Shows the five heaviest face clips; a weight of 0.42 prints as " 42%".
-        foreach (var (runtime, weight) in face.Face.Active.OrderByDescending(a => a.Item2).Take(5))
+        foreach (var (runtime, weight) in face.Face.Active.OrderByDescending(a => a.Weight).Take(5))
             ImGui.Text($"{weight * 100,5:0}%  {runtime.ClipId ?? ""}");
         if (face.Head is { } head && head.Active.Count > 0)
         {
             ImGui.Text("head:");
-            foreach (var (runtime, weight) in head.Active.OrderByDescending(a => a.Item2).Take(3))
+            foreach (var (runtime, weight) in head.Active.OrderByDescending(a => a.Weight).Take(3))
                 ImGui.Text($"{weight * 100,5:0}%  {runtime.ClipId ?? ""}");
         }
     }

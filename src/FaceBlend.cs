@@ -82,8 +82,8 @@ static class FaceBlend
       // One phase for every clip in the mix.
       float duration = 0;
 
-      foreach (var (Clip, Weight) in Active)
-        duration += Weight * Clip.Clip!.AnimLength;
+      foreach (var (runtime, weight) in Active)
+        duration += weight * runtime.Clip!.AnimLength;
 
       // The phase is a fraction of the blended length, keeping every clip in step. Weights 0.25 on
       // a 2 s clip and 0.75 on a 4 s clip give 3.5 s.
@@ -94,19 +94,19 @@ static class FaceBlend
 
       float accumulated = 0;
 
-      foreach (var (Clip, Weight) in Active)
+      foreach (var (runtime, weight) in Active)
       {
-        float time = _phase * Clip.Clip!.AnimLength;
+        float time = _phase * runtime.Clip!.AnimLength;
 
-        Clip.Clip!.Sample(time, _scratch);
-        accumulated += Weight;
+        runtime.Clip!.Sample(time, _scratch);
+        accumulated += weight;
 
         // Running weighted average: with weights 0.25 then 0.75, the first is copied and the
         // second lerped in at 0.75 / 1.
-        float t = Weight / accumulated;
+        float t = weight / accumulated;
 
         foreach (int bone in _bones)
-          _acc[bone] = accumulated == Weight ? _scratch[bone] : TransformTRS.Lerp(_acc[bone], _scratch[bone], t);
+          _acc[bone] = accumulated == weight ? _scratch[bone] : TransformTRS.Lerp(_acc[bone], _scratch[bone], t);
       }
 
       foreach (int bone in _bones)
@@ -308,7 +308,7 @@ static class FaceBlend
     internal readonly ExpressionAI.Brain Brain = new();
     internal required KittenRenderable Owner;
 
-    public override unsafe void UpdateLocalPose(float4x4 transform, RenderCore.Animation.Skeleton skeleton, Span<TransformTRS> localPose, float dt)
+    public override unsafe void UpdateLocalPose(float4x4 transform, Skeleton skeleton, Span<TransformTRS> localPose, float dt)
     {
       var mode = Settings.Current.FaceMode;
 

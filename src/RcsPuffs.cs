@@ -71,15 +71,15 @@ internal static class RcsPuffs
     internal static void Update(KittenEva kitten)
     {
         string? attachment = kitten.Character?.CharacterMMU?.Ref;
-        bool moved = Settings.Current.RcsPuffsAtJetpack && attachment is not null &&
-                     ByAttachment.ContainsKey(attachment);
+        bool shouldMove = Settings.Current.RcsPuffsAtJetpack && attachment is not null &&
+                          ByAttachment.ContainsKey(attachment);
         bool isMoved = Moved.TryGetValue(kitten, out var originals);
         // Runs on every render-data build, so nothing is done while the wanted and current states
         // match.
-        if (moved == isMoved)
+        if (shouldMove == isMoved)
             return;
 
-        if (!moved)
+        if (!shouldMove)
         {
             // Back to the original positions and directions.
             foreach (var (nozzle, p) in originals!)

@@ -20,7 +20,7 @@ internal static class Window
 
 /// <summary>"Mods > Characters" in the KSA menu.</summary>
 [HarmonyPatch(typeof(ProfilerUi), "DrawMenuItems")]
-internal static class ViewMenu
+internal static class CharactersMenu
 {
     /// <summary>
     /// Appended to the game's menu bar; the item toggles Window.Show directly.
